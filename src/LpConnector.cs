@@ -96,7 +96,7 @@ namespace BelneLia.Ethylene.Furnace
             _nlp.BeginBuild();
             BuildEquations(lastInputs, lastOutputs);
             _nlp.EndBuild();
-            _nlp.SetScale(LPSettings.UseScaling ? ScalingMode.FlowAndUnity : ScalingMode.None, false);
+            _nlp.SetScale(LPSettings.UseScaling ? ScalingMode.NearestDecade : ScalingMode.None, false);
             _solver.Build(_nlp, _initialValues);
         }
 
@@ -264,11 +264,11 @@ namespace BelneLia.Ethylene.Furnace
                     }
                     if (operationMaximum < actualMaximum)
                     {
-                        result.AddMaximum(operationMaximum, 1.0 / range, PenaltyDeviation.Absolute, operationPenalty, LPSettings.UsePenaltySquared ? PenaltyMode.Quadratic : PenaltyMode.Linear);
+                        result.AddMaximum(operationMaximum, 1.0 / range, PenaltyDeviation.Absolute, operationPenalty, LPSettings.UsePenaltySquared ? PenaltyMode.Square : PenaltyMode.Linear);
                     }
                     if (operationMinimum > actualMinimum)
                     {
-                        result.AddMinimum(operationMinimum, 1.0 / range, PenaltyDeviation.Absolute, operationPenalty, LPSettings.UsePenaltySquared ? PenaltyMode.Quadratic : PenaltyMode.Linear);
+                        result.AddMinimum(operationMinimum, 1.0 / range, PenaltyDeviation.Absolute, operationPenalty, LPSettings.UsePenaltySquared ? PenaltyMode.Square : PenaltyMode.Linear);
                     }
                 }
                 if (regressionPenalty != null && LPSettings.UseRegressionLimitPenalty)
@@ -292,11 +292,11 @@ namespace BelneLia.Ethylene.Furnace
                     }
                     if (regressionMaximum < actualMaximum)
                     {
-                        result.AddMaximum(Math.Max(operationMaximum, regressionMaximum), 1.0 / range, PenaltyDeviation.Absolute, regressionPenalty, LPSettings.UsePenaltySquared ? PenaltyMode.Quadratic : PenaltyMode.Linear);
+                        result.AddMaximum(Math.Max(operationMaximum, regressionMaximum), 1.0 / range, PenaltyDeviation.Absolute, regressionPenalty, LPSettings.UsePenaltySquared ? PenaltyMode.Square : PenaltyMode.Linear);
                     }
                     if (regressionMinimum > actualMinimum)
                     {
-                        result.AddMinimum(Math.Min(operationMinimum, regressionMinimum), 1.0 / range, PenaltyDeviation.Absolute, regressionPenalty, LPSettings.UsePenaltySquared ? PenaltyMode.Quadratic : PenaltyMode.Linear);
+                        result.AddMinimum(Math.Min(operationMinimum, regressionMinimum), 1.0 / range, PenaltyDeviation.Absolute, regressionPenalty, LPSettings.UsePenaltySquared ? PenaltyMode.Square : PenaltyMode.Linear);
                     }
                 }
             }
@@ -668,7 +668,7 @@ namespace BelneLia.Ethylene.Furnace
 
                     NlpVariable tubeMetalTemperature;
                     AddCorrelationFor(f, tubeMetalTemperature = AddLimitedValue(Names.FurnaceTubeMetalTemperature(f), 0, 1.0E20, (furnace.LimitingTubeMetalTemperature - 100), furnace.MinimumTubeTemperature, furnace.LimitingTubeMetalTemperature, penaltyOperationLimits, 0, 1.0E20, null, LPSettings.IsSoftTmtLimit), furnace.Correlations.Correlation(FurnaceSupport.StandardFurnaceOutputs[1]), furnace.TubeMetalTemperatureBias);
-                    if (!_nlp.Variables.TryGetValue(Names.FurnaceTubeDuty(f), out variable))
+                    if (!_nlp.Variables.TryGetValue(Names.FurnaceTubeDuty(f), out variable) || _nlp.BuildMode == BuildMode.Reusing)
                     {
                         variable = _nlp.CreateVariable(Names.FurnaceTubeDuty(f), 0.0, 1.0E20, furnace.MinimumDuty / furnace.NumberOfCoils * furnace.FiringEfficiency);
                         AddCorrelationFor(f, variable, furnace.Correlations.Correlation(FurnaceSupport.StandardFurnaceOutputs[2]), 0.0);
@@ -686,28 +686,28 @@ namespace BelneLia.Ethylene.Furnace
                         costDuty.AddTerm(cost, _nlp.Variables[Names.FurnaceFiredDuty(f)]);
                     }
 
-                    if (!_nlp.Variables.TryGetValue(Names.FurnaceEthyleneComposition(f), out variable))
+                    if (!_nlp.Variables.TryGetValue(Names.FurnaceEthyleneComposition(f), out variable) || _nlp.BuildMode == BuildMode.Reusing)
                     {
                         variable = _nlp.CreateVariable(Names.FurnaceEthyleneComposition(f), 0.0, 1.0E20, 10.0);
                         AddCorrelationFor(f, variable, furnace.Correlations.Correlation("C2H4"), 0.0);
                     }
                     _nlp.CreateEquation(Names.FurnaceEthyleneFlow(f), NlpEquationType.Equal, 0.0).AddTerm(-1.0, _nlp.CreateVariable(Names.FurnaceEthyleneFlow(f), 0.0, 1.0E20, furnace.MaximumFlow / 10.0)).AddTerm(0.01, flow, variable);
 
-                    if (!_nlp.Variables.TryGetValue(Names.FurnacePropyleneComposition(f), out variable))
+                    if (!_nlp.Variables.TryGetValue(Names.FurnacePropyleneComposition(f), out variable) || _nlp.BuildMode == BuildMode.Reusing)
                     {
                         variable = _nlp.CreateVariable(Names.FurnacePropyleneComposition(f), 0.0, 1.0E20, 10.0);
                         AddCorrelationFor(f, variable, furnace.Correlations.Correlation("C3H6"), 0.0);
                     }
                     _nlp.CreateEquation(Names.FurnacePropyleneFlow(f), NlpEquationType.Equal, 0.0).AddTerm(-1.0, _nlp.CreateVariable(Names.FurnacePropyleneFlow(f), 0.0, 1.0E20, furnace.MaximumFlow / 10.0)).AddTerm(0.01, flow, variable);
 
-                    if (!_nlp.Variables.TryGetValue(Names.FurnaceEthaneComposition(f), out variable))
+                    if (!_nlp.Variables.TryGetValue(Names.FurnaceEthaneComposition(f), out variable) || _nlp.BuildMode == BuildMode.Reusing)
                     {
                         variable = _nlp.CreateVariable(Names.FurnaceEthaneComposition(f), 0.0, 1.0E20, 10.0);
                         AddCorrelationFor(f, variable, furnace.Correlations.Correlation("C2H6"), 0.0);
                     }
                     _nlp.CreateEquation(Names.FurnaceEthaneFlow(f), NlpEquationType.Equal, 0.0).AddTerm(-1.0, _nlp.CreateVariable(Names.FurnaceEthaneFlow(f), 0.0, 1.0E20, furnace.MaximumFlow / 10.0)).AddTerm(0.01, flow, variable);
                     
-                    if (!_nlp.Variables.TryGetValue(Names.FurnacePropaneComposition(f), out variable))
+                    if (!_nlp.Variables.TryGetValue(Names.FurnacePropaneComposition(f), out variable) || _nlp.BuildMode == BuildMode.Reusing)
                     {
                         variable = _nlp.CreateVariable(Names.FurnacePropaneComposition(f), 0.0, 1.0E20, 10.0);
                         AddCorrelationFor(f, variable, furnace.Correlations.Correlation("C3H8"), 0.0);

@@ -1,6 +1,5 @@
 using System;
 
-using BelneLia.Ethylene.FurnaceBlock;
 
 namespace BelneLia.Ethylene.Furnace
 {

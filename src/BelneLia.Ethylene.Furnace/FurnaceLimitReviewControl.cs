@@ -7,7 +7,6 @@ using System.Xml.XPath;
 
 using BelneLia.Common.Library;
 using BelneLia.Ethylene.Common;
-using BelneLia.Ethylene.FurnaceBlock;
 using BelneLia.ProcessTools.Rules;
 
 namespace BelneLia.Ethylene.Furnace

@@ -301,7 +301,7 @@ namespace BelneLia.Ethylene.Furnace
                     String key = furnaceLineUp.RegressionSetName;
                     if (key == null)
                     {
-                        throw new DataException(
+                        throw new System.Data.DataException(
                             string.Format(
                                 CultureInfo.CurrentCulture,
                                 Properties.Resources.InvalidRegressionSet,
@@ -1918,7 +1918,7 @@ namespace BelneLia.Ethylene.Furnace
                         }
                     }
 
-                    manifoldCalc.CalculateLP((lineup.LineUpPriority == LineUpPriority.Furnaces) ? ManifoldCalc.LPType.Feed1 : ManifoldCalc.LPType.Feed2);
+                    manifoldCalc.CalculateLP((lineup.LineUpPriority == LineUpPriority.Furnaces) ? ManifoldCalc.LPType.FeedMaxFlow : ManifoldCalc.LPType.FeedHonourSplit);
                     break;
             }
 

@@ -798,7 +798,7 @@ namespace BelneLia.Ethylene.Furnace
             // Add a flow reward - equivalent to reducing the penalty
             SimpleLP.Equation p0 = set.CreateEquation("BonusFlow", SimpleLP.EquationType.LessThan, 0);
             v = set.CreateVariable(p0.Name);
-            p0.Add(-1, v);
+            p0.Add(1, v);
             obj.Add(1, v);
 
             // Fundamental matrix
@@ -841,7 +841,7 @@ namespace BelneLia.Ethylene.Furnace
                 }
 
                 // This is a flow maximizer equation, so takes away from total
-                p0.Add(-_valueFlow, v);
+                p0.Add(_valueFlow, v);
             }
 
             // Streams

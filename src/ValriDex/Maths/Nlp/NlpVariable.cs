@@ -159,6 +159,10 @@ namespace BelneLia.Ethylene.Maths.Nlp
             {
                 _softMinimumVariable.Clear();
             }
+            if (_softEquations != null)
+            {
+                _softEquations.Clear();
+            }
         }
         /// <summary>
         /// Sets the scaling of the variable based on the defined mode

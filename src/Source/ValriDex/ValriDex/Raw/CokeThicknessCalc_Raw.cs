@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using BelneLia.Ethylene.Correlations;
-using BelneLia.ProcessTools.CorrelationsInputFramework;
 using BelneLia.ProcessTools.Maths;
 
 namespace BelneLia.Ethylene.Furnace
@@ -23,7 +21,7 @@ namespace BelneLia.Ethylene.Furnace
                 {
                     _inputs[4] = coke;
                     _formula.Owner.SetData(_inputs);
-                    result = _formula.Value() - (_tubeMetalTemperature + _tubeMetalTemperatureBias);
+                    result = _formula.Value() - (_tubeMetalTemperature - _tubeMetalTemperatureBias);
                 }
                 finally
                 {

@@ -1,9 +1,6 @@
 using System.Collections.Generic;
 using BelneLia.ProcessTools.Maths;
 using BelneLia.Ethylene.Maths.Nlp;
-using BelneLia.ProcessTools.LP;
-using BelneLia.Ethylene.Correlations;
-using BelneLia.ProcessTools.CorrelationsInputFramework;
 using BelneLia.Ethylene.Database;
 using BelneLia.Ethylene.Maths.Xlp;
 

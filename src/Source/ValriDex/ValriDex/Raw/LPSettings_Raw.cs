@@ -1,7 +1,6 @@
 using System;
 using System.Configuration;
 using BelneLia.ProcessTools.Maths;
-using BelneLia.ProcessTools.LP;
 using System.Reflection;
 using BelneLia.Common.Library;
 using System.Globalization;

@@ -1,7 +1,6 @@
 using BelneLia.Common.Library;
 using BelneLia.Ethylene.Database;
 using BelneLia.Ethylene.Maths.Xlp;
-using BelneLia.Ethylene.Runtime;
 using System;
 using System.Configuration;
 using System.IO;

@@ -1,6 +1,5 @@
 using System.Configuration;
 using System.Xml;
-using BelneLia.ProcessTools.LP;
 
 namespace BelneLia.Ethylene.Furnace
 {

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using BelneLia.Ethylene.Runtime;
 
 namespace BelneLia.Ethylene.Furnace
 {
