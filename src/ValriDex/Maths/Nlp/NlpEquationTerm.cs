@@ -136,7 +136,7 @@ namespace BelneLia.Ethylene.Maths.Nlp
          public override string ToString()
          {
              StringBuilder stringBuilder = new StringBuilder();
-             if (_coefficient != 1.0)
+             if (_coefficient != 1.0 || Count == 0)
              {
                  stringBuilder.Append(_coefficient.ToString("G4", CultureInfo.CurrentCulture)); 
              }
