@@ -91,6 +91,7 @@ namespace BelneLia.Ethylene.Furnace.Tests
             RFurnaceBankInput host = Sample.Read("bank-schedule.xml");
             FurnaceBankOutput first = log.Calculate(host);
             Assert.True(first.Furnaces[0].InitialCokeThickness > 0.0);
+            Assert.Equal(1320.0, first.Furnaces[0].MaximumTubeMetalTemperature, 3);
 
             // given coke and a measured temperature, the correlation is biased to the measurement
             host.Furnaces[1].TubeMetalTemperature = 1330.0;

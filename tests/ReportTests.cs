@@ -238,5 +238,20 @@ namespace BelneLia.Ethylene.Furnace.Tests
                 Assert.Equal(3, int.Parse(words[3], CultureInfo.InvariantCulture));
             }
         }
+
+        [Fact]
+        public void RebuildingTheSameSetChangesTheSolversModelInPlace()
+        {
+            NlpEquationSet set = Model(0.0);
+            using (XlpSolver solver = Solved(set))
+            {
+                Assert.Equal(40.0, set.Variables.Get("x").VariableValue(solver), 4);
+                set.Variables.Get("x").Maximum = 30.0;
+                solver.Build(set, null);
+                Assert.Equal(0, solver.Solve());
+                Assert.Equal(30.0, set.Variables.Get("x").VariableValue(solver), 4);
+                Assert.Equal(7.5, set.Variables.Get("y").VariableValue(solver), 4);
+            }
+        }
     }
 }

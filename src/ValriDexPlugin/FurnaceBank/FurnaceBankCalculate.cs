@@ -626,7 +626,7 @@ namespace BelneLia.Ethylene.Furnace
                                             initialCokeThickness = 0.0;
                                         }
 
-                                        furnace.CokeThickness = outputData.Furnaces[i].InitialCokeThickness = initialCokeThickness;
+                                        furnace.Spyro[4] = furnace.CokeThickness = outputData.Furnaces[i].InitialCokeThickness = initialCokeThickness;
 
                                         if (furnace.TubeMetalTemperatureBias == 0.0)
                                         {
