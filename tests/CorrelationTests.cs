@@ -37,9 +37,8 @@ namespace BelneLia.Ethylene.Furnace.Tests
         {
             Sample log = new Sample();
             RFurnaceBankInput host = Sample.Read("bank-schedule.xml");
-            FurnaceBankInput input = new FurnaceBankInput(ref host);
-            FurnaceBankCalculate.Release();
-            FurnaceBankOutput output = new FurnaceBankCalculate().Calculate(input, log, false);
+            FurnaceBankInput input;
+            FurnaceBankOutput output = log.Calculate(host, out input);
 
             FurnaceInput furnace = input.Furnaces[2];
             FurnaceOutput result = output.Furnaces[2];
@@ -67,9 +66,8 @@ namespace BelneLia.Ethylene.Furnace.Tests
         public void CokeThicknessForATubeMetalTemperatureGivesThatTemperatureBack()
         {
             RFurnaceBankInput host = Sample.Read("bank-schedule.xml");
-            FurnaceBankInput input = new FurnaceBankInput(ref host);
-            FurnaceBankCalculate.Release();
-            new FurnaceBankCalculate().Calculate(input, new Sample(), false);
+            FurnaceBankInput input;
+            new Sample().Calculate(host, out input);
             FurnaceInput furnace = input.Furnaces[2];
             CorrelationFormula tmt = furnace.Correlations.Correlation(FurnaceSupport.TubeMetalTemperatureOutput);
 
@@ -107,9 +105,8 @@ namespace BelneLia.Ethylene.Furnace.Tests
             Sample log = new Sample();
             RFurnaceBankInput host = Sample.Read("bank-schedule.xml");
             host.Furnaces[0].SteamHydrocarbonRatioOverride = 2.0;
-            FurnaceBankInput input = new FurnaceBankInput(ref host);
-            FurnaceBankCalculate.Release();
-            new FurnaceBankCalculate().Calculate(input, log, false);
+            FurnaceBankInput input;
+            log.Calculate(host, out input);
 
             string expected = string.Format(CultureInfo.CurrentCulture, Properties.Resources.InputHighWarning, "Bank1", "F1", "SteamRatio",
                 Units.Unity.Display.ExternalPretty(2.0), Units.Unity.Display.ExternalPretty(input.Furnaces[0].Correlations.Maximum[2]), "value");

@@ -186,9 +186,8 @@ namespace BelneLia.Ethylene.Furnace.Tests
                 field.SetValue(null, algorithm);
                 RFurnaceBankInput host = Sample.Read("bank-schedule.xml");
                 host.LineupSelection = lineup;
-                FurnaceBankInput input = new FurnaceBankInput(ref host);
-                FurnaceBankCalculate.Release();
-                FurnaceBankOutput output = new FurnaceBankCalculate().Calculate(input, new Sample(), false);
+                FurnaceBankInput input;
+                FurnaceBankOutput output = new Sample().Calculate(host, out input);
 
                 double furnaceTotal = 0;
                 for (int i = 0; i < input.Furnaces.Count; i++)

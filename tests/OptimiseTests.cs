@@ -38,9 +38,8 @@ namespace BelneLia.Ethylene.Furnace.Tests
         {
             Sample log = new Sample();
             RFurnaceBankInput host = Sample.Read("bank-optimise.xml");
-            FurnaceBankInput input = new FurnaceBankInput(ref host);
-            FurnaceBankCalculate.Release();
-            FurnaceBankOutput output = new FurnaceBankCalculate().Calculate(input, log, false);
+            FurnaceBankInput input;
+            FurnaceBankOutput output = log.Calculate(host, out input);
 
             Assert.DoesNotContain(log.Lines, line => line.StartsWith("Error", StringComparison.Ordinal));
             Assert.True(log.Has(MessageType.Optimization, "Objective value"));
@@ -64,13 +63,11 @@ namespace BelneLia.Ethylene.Furnace.Tests
             host.PropyleneMassFlowrateMaximum = 100.0;
             host.PropyleneProductionObjectiveFactor = 2000.0;
             host.EthyeneProductionObjectiveFactor = 500.0;
-            FurnaceBankInput cheap = new FurnaceBankInput(ref host);
-            FurnaceBankCalculate.Release();
-            FurnaceBankOutput cheapOutput = new FurnaceBankCalculate().Calculate(cheap, new Sample(), false);
+            FurnaceBankInput cheap;
+            FurnaceBankOutput cheapOutput = new Sample().Calculate(host, out cheap);
             host.EthyeneProductionObjectiveFactor = 5000.0;
-            FurnaceBankInput dear = new FurnaceBankInput(ref host);
-            FurnaceBankCalculate.Release();
-            FurnaceBankOutput dearOutput = new FurnaceBankCalculate().Calculate(dear, new Sample(), false);
+            FurnaceBankInput dear;
+            FurnaceBankOutput dearOutput = new Sample().Calculate(host, out dear);
 
             Assert.True(dear.Furnaces[0].Control > cheap.Furnaces[0].Control + 10.0);
             Assert.True(Ethylene(dearOutput) > Ethylene(cheapOutput) * 1.05);

@@ -15,9 +15,8 @@ namespace BelneLia.Ethylene.Furnace.Tests
         public void SampleBankAssociatesItsFurnacesStreamsAndLineup()
         {
             RFurnaceBankInput host = Sample.Read("bank-schedule.xml");
-            FurnaceBankInput input = new FurnaceBankInput(ref host);
-            FurnaceBankCalculate.Release();
-            new FurnaceBankCalculate().Calculate(input, new Sample(), false);
+            FurnaceBankInput input;
+            new Sample().Calculate(host, out input);
 
             Assert.Equal("F4", input.Furnaces[3].DBFurnace.Name);
             Assert.True(input.Furnaces[3].DBFurnace.IsRecycleFurnace);

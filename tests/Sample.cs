@@ -35,8 +35,16 @@ namespace BelneLia.Ethylene.Furnace.Tests
         /// <summary>Calculates a host input as the host does, after clearing the calculation's caches.</summary>
         public FurnaceBankOutput Calculate(RFurnaceBankInput host, bool debug = false)
         {
+            FurnaceBankInput input;
+            return Calculate(host, out input, debug);
+        }
+
+        /// <summary>Calculates a host input as the host does, after clearing the calculation's caches, giving the bank input too.</summary>
+        public FurnaceBankOutput Calculate(RFurnaceBankInput host, out FurnaceBankInput input, bool debug = false)
+        {
             FurnaceBankCalculate.Release();
-            return new FurnaceBankCalculate().Calculate(new FurnaceBankInput(ref host), this, debug);
+            input = new FurnaceBankInput(ref host);
+            return new FurnaceBankCalculate().Calculate(input, this, debug);
         }
     }
 }
