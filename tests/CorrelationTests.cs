@@ -93,10 +93,18 @@ namespace BelneLia.Ethylene.Furnace.Tests
 
             // given coke and a measured temperature, the correlation is biased to the measurement
             host.Furnaces[1].TubeMetalTemperature = 1330.0;
-            FurnaceBankOutput second = log.Calculate(host);
+            FurnaceBankInput input;
+            FurnaceBankOutput second = log.Calculate(host, out input);
             string text = Properties.Resources.TubeMetalTemperatureBias;
             Assert.True(log.Has(MessageType.Information, string.Format(CultureInfo.CurrentCulture, text.Substring(0, text.IndexOf("{1", StringComparison.Ordinal)), "F2")));
             Assert.Equal(1330.0, second.Furnaces[1].MaximumTubeMetalTemperature, 6);
+
+            // the coke thickness at the limit brings the biased correlation to the limit
+            FurnaceInput furnace = input.Furnaces[1];
+            List<double> spyro = new List<double>(furnace.Spyro);
+            spyro[4] = second.Furnaces[1].CokeThicknessAtLimitTubeMetalTemperature;
+            furnace.Correlations.SetData(spyro);
+            Assert.Equal(furnace.LimitingTubeMetalTemperature, furnace.Correlations.Correlation(FurnaceSupport.TubeMetalTemperatureOutput).Value() + furnace.TubeMetalTemperatureBias, 3);
         }
 
         [Fact]
