@@ -93,6 +93,33 @@ namespace BelneLia.Ethylene.Furnace.Tests
         }
 
         [Fact]
+        public void CachedEquationSetIsRebuiltInPlaceAndSolvesAgain()
+        {
+            Sample log = new Sample();
+            FurnaceBankInput input;
+            log.Calculate(Sample.Read("bank-optimise.xml"), out input);
+            double[,] manifold = input.GetManifold(input.LineupSelection);
+            FurnaceBankOutput first = new FurnaceBankOutput(input);
+            FurnaceBankOutput second = new FurnaceBankOutput(input);
+
+            // the second connector finds the first one's equations and solver still cached under the bank's id
+            using (LpConnector built = new LpConnector(log, false, input, manifold))
+            {
+                built.Build(true, null, null);
+                Assert.True(built.Solve(manifold));
+                built.Extract(input, first);
+                using (LpConnector rebuilt = new LpConnector(log, false, input, manifold))
+                {
+                    rebuilt.Build(true, null, null);
+                    Assert.True(rebuilt.Solve(manifold));
+                    rebuilt.Extract(input, second);
+                }
+            }
+
+            Assert.Equal(first.Objective, second.Objective, 4);
+        }
+
+        [Fact]
         public void DebugWritesTheMpsFileAndDumpsTheEquations()
         {
             string mps = DBSupport.TemporaryFile("EthyleneFurnace.mps");
