@@ -55,16 +55,6 @@ namespace BelneLia.Ethylene.Furnace
         public const string CompositionSteam = "H2O";
 
         /// <summary>
-        /// Relative atomic mass of carbon.
-        /// </summary>
-        private const double CarbonMass = 12.011;
-
-        /// <summary>
-        /// Relative atomic mass of hydrogen.
-        /// </summary>
-        private const double HydrogenMass = 1.008;
-
-        /// <summary>
         /// The inputs that precede the components.
         /// </summary>
         private static readonly string[] FixedInputNames = new string[]
@@ -158,7 +148,7 @@ namespace BelneLia.Ethylene.Furnace
             {
                 if (_carbonAtoms[n] > 0 && _hydrogenAtoms[n] > 0 && compositions[n] != 0.0)
                 {
-                    double moles = compositions[n] / (CarbonMass * _carbonAtoms[n] + HydrogenMass * _hydrogenAtoms[n]);
+                    double moles = compositions[n] / ComponentList.GetSpyroComponent(n + 1).MolecularWeight;
                     carbon += moles * _carbonAtoms[n];
                     hydrogen += moles * _hydrogenAtoms[n];
                 }
