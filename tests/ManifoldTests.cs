@@ -115,14 +115,24 @@ namespace BelneLia.Ethylene.Furnace.Tests
                 Assert.Equal(90.0 * 10.0 / 80.0, calc.OutputManifoldFlows[2, 0], 6);
             }
 
-            // The solved splits go back to the input fractions (every Calculate* renormalises InputManifold
-            // over them first, so a later pass does not see them: reported)
+            // The solved splits go back into the input, and a later pass starts from them
             calc.ReloadOutputManifold();
+            double[,] solved = (double[,])calc.OutputManifoldFractions.Clone();
             for (int i = 0; i < calc.NumberFurnaces; i++)
             {
                 for (int j = 0; j < calc.NumberStreams; j++)
                 {
                     Assert.Equal(calc.OutputManifoldFractions[i, j], calc.InputManifoldFractions[i, j]);
+                }
+            }
+            calc.InputFurnaceFlow[0] = 35.0;
+            calc.InputFurnaceFlow[1] = 35.0;
+            calc.CalculatePassThrough();
+            for (int i = 0; i < calc.NumberFurnaces; i++)
+            {
+                for (int j = 0; j < calc.NumberStreams; j++)
+                {
+                    Assert.Equal(solved[i, j], calc.OutputManifoldFractions[i, j], 9);
                 }
             }
         }

@@ -652,6 +652,7 @@ namespace BelneLia.Ethylene.Furnace
             {
                 for (int j = 0; j < _numberStreams; j++)
                 {
+                    _inputManifold[i, j] = _outputManifoldFlows[i, j];
                     _inputManifoldFractions[i, j] = _outputManifoldFractions[i, j];
                 }
             }
