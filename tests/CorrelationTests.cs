@@ -80,6 +80,16 @@ namespace BelneLia.Ethylene.Furnace.Tests
 
             Assert.True(double.IsNaN(CokeThicknessCalc.CalculateCokeThicknessForTubeMetalTemperature(furnace, 900.0)));
             Assert.Equal(furnace.Correlations.Maximum[4], CokeThicknessCalc.CalculateCokeThicknessForTubeMetalTemperature(furnace, 2000.0));
+
+            // a wide coke range: TMT = 1000 + 1000 * coke is first bracketed at the tenth trial (0.512)
+            CorrelationFormulaSet wide = new CorrelationFormulaSet(FurnaceSupport.StandardFurnaceInputs, FurnaceSupport.StandardFurnaceOutputs);
+            wide.ReadRegressionSet("<Correlations><Input name=\"CokeThickness\" minimum=\"0\" maximum=\"1\"/>"
+                + "<Formula output=\"TMT\" minimum=\"1000\" maximum=\"2000\">"
+                + "<Factor coefficient=\"1000\" term1=\"Constant\" term2=\"Constant\"/>"
+                + "<Factor coefficient=\"1000\" term1=\"CokeThickness\" term2=\"Constant\"/></Formula></Correlations>", false);
+            List<double> inputs = new List<double>(new double[FurnaceSupport.StandardFurnaceInputs.Count]);
+            inputs[0] = 1.0;
+            Assert.Equal(0.4, CokeThicknessCalc.CalculateCokeThicknessForTubeMetalTemperature(wide, inputs, 1400.0, 0.0), 6);
         }
 
         [Fact]

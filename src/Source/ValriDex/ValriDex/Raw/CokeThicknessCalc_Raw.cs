@@ -84,14 +84,14 @@ namespace BelneLia.Ethylene.Furnace
                     {
                         return max;
                     }
+                    // unknown to the right of zero fail
+                    if (i == 9)
+                    {
+                        return double.NaN;
+                    }
                     // expand range for next iteration, remember lower value
                     x1 = x2;
                     x2 = Math.Min(2.0 * x2, max);
-                }
-                // unknown to the right of zero fail
-                else if (i == 9)
-                {
-                    return double.NaN;
                 }
                 else
                 {
